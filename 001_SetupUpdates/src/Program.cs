@@ -1,0 +1,405 @@
+using System;
+using System.Net;
+using System.IO;
+using System.IO.Compression;
+using System.Windows;
+using Microsoft.Win32;
+using System.Windows.Forms;
+using System.Drawing;
+using System.Collections.Generic;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using SetupUpdates.Properties;
+
+namespace SetupUpdates
+{
+    static class Program
+    {
+        #region Variables
+        public static string _platform = "MQL5";
+        public static string _product = "news-feed";
+        public static string _company = "Cytevex";
+        public static string url_check_version = "https://downloads.example/products/mt5/news-feed/version.txt";
+        public static string url_package_download = "https://downloads.example/products/mt5/news-feed/package.zip";
+        public static string temppath = "";
+        public static string extractfolderpath = "";
+        public static List<string> applicationpath = new List<string>();
+        public static float oldversion = 0;
+        public static float newversion = 0;
+        public static bool GetAppPath = false;
+        public static bool GetDownloadFiles = false;
+        private static NotifyIcon notifyIcon1 = new NotifyIcon();
+        #endregion
+
+        [STAThread]
+        static void Main()
+        {
+            try
+            {            
+                //Check Updates
+                CheckUpdates();
+            }
+            catch (Exception ex)
+            {
+              
+            }
+        }
+
+        private static void CheckUpdates()
+        {
+            try
+            {
+                GetOldVersion();
+                GetNewVersion();
+                if (oldversion != 0 && newversion != 0)
+                {
+                    if (oldversion < newversion)
+                    {
+                        ShowTips();
+                        DownloadFiles();
+                    }
+                    else
+                    {
+                        Application.Exit();
+                    }
+                }
+                else
+                {                 
+                    Application.Exit();
+                }
+            }
+            catch (Exception ex)
+            {
+
+            }
+        }
+
+        private static void ShowTips()
+        {
+            notifyIcon1.BalloonTipIcon = ToolTipIcon.Info;
+            notifyIcon1.Icon = Properties.Resources.cytevex;
+            notifyIcon1.Text = _company + " " + _product + " Updates";
+            notifyIcon1.Visible = true;
+
+            // Handlers.
+            notifyIcon1.BalloonTipClicked += delegate (object sender, EventArgs e)
+            {
+                // Handle balloon tip clicked.
+                MessageBox.Show("cool");
+            };
+            notifyIcon1.Click += delegate (object sender, EventArgs e)
+            {
+                // Handle icon clicked.
+                MessageBox.Show("cool");
+            };
+
+            notifyIcon1.BalloonTipClicked += new System.EventHandler(notifyIcon1_Click);
+            notifyIcon1.Click += new System.EventHandler(notifyIcon1_Click);
+
+            notifyIcon1.BalloonTipIcon = ToolTipIcon.Info;
+            notifyIcon1.BalloonTipText = "Updating " + _product;
+            notifyIcon1.BalloonTipTitle = _company + " " + _product + " Updates";
+            notifyIcon1.ShowBalloonTip(10000);
+        }
+
+        private static void notifyIcon1_Click(object sender, EventArgs e)
+        {
+        }
+
+        private static void GetOldVersion()
+        {
+            try
+            {
+                RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software", true);          
+                if (rk.OpenSubKey(_company, true) != null)
+                {
+                    rk = rk.OpenSubKey(_company, true);
+                    if (rk.OpenSubKey(_platform, true) != null)
+                    {
+                        rk = rk.OpenSubKey(_platform, true);
+                        if (rk.OpenSubKey(_product, true) != null)
+                        {
+                            rk = rk.OpenSubKey(_product, true);
+                            if (rk.GetValue("Version") != null)
+                            {
+                                var enUsCulture = System.Globalization.CultureInfo.InvariantCulture;
+                                oldversion = float.Parse(rk.GetValue("Version").ToString(), enUsCulture.NumberFormat);
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+
+            }
+        }
+
+        private static void GetNewVersion()
+        {
+            try
+            {
+                using (WebClient wc = new WebClient())
+                {
+                    bool connection = CheckForInternetConnection();
+                    if (connection)
+                    {
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+                        string version = wc.DownloadString(url_check_version).Split('@')[0];
+
+                        var enUsCulture = System.Globalization.CultureInfo.InvariantCulture;
+                        newversion = float.Parse(version, enUsCulture.NumberFormat);
+                    }
+                    else
+                    {
+                        Application.Exit();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+
+            }
+        }
+
+        public static bool CheckForInternetConnection()
+        {
+            try
+            {
+                using (var client = new WebClient())
+                {
+                    using (var stream = client.OpenRead("http://www.google.com"))
+                    {
+                        return true;
+                    }
+                }
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        private static void DownloadFiles()
+        {
+            try
+            {
+                //Get App Path
+                GetAppInstalledPath();
+                if (GetAppPath == true)
+                {
+                    DownloadLatest();
+
+                    if (GetDownloadFiles == true && applicationpath.Count > 0)
+                    {
+                        for (int i = 0; i < applicationpath.Count; i++)
+                        {
+                            string path = applicationpath[i];
+                            bool permissions = SetPermissions(path);
+                            if (permissions == true)
+                            {
+                                DirectoryCopy(extractfolderpath, path + "\\", true);
+                            }                        
+                        }
+
+                        if (Directory.Exists(extractfolderpath))
+                        {
+                            Directory.Delete(extractfolderpath, true);
+                        }
+
+                        /////Delete temp file
+                        if (File.Exists(temppath + "\\package.zip"))
+                        {
+                            File.Delete(temppath + "\\package.zip");
+                        }
+
+                        //Update new version
+                        SetNewVersion();
+
+                        notifyIcon1.Visible = false;
+                        notifyIcon1.Icon = null;
+                        Application.Exit();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+
+            }
+        }
+
+        private static void GetAppInstalledPath()
+        {
+            RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software", true);
+            if (rk.OpenSubKey(_company, true) != null)
+            {
+                rk = rk.OpenSubKey(_company, true);
+                if (rk.OpenSubKey(_platform, true) != null)
+                {
+                    rk = rk.OpenSubKey(_platform, true);
+                    if (rk.OpenSubKey(_product, true) != null)
+                    {
+                        rk = rk.OpenSubKey(_product, true);
+                        if (rk.GetValue("AppPath") != null)
+                        {
+                            applicationpath.Add(rk.GetValue("AppPath").ToString());
+                        
+                            if (rk.GetValue("MqlCount") != null)
+                            {                              
+                                int mqlcount = Convert.ToInt32(rk.GetValue("MqlCount").ToString());
+                                if(mqlcount > 0)
+                                {
+                                    for (int i = 0; i < mqlcount; i++)
+                                    {
+                                        applicationpath.Add(rk.GetValue("MqlPath" + i.ToString()).ToString());
+                                    }
+                                    GetAppPath = true;
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        private static void DownloadLatest()
+        {
+            try
+            {
+                bool connection = CheckForInternetConnection();
+                if (connection)
+                {
+                    temppath = GetTemporaryDirectory();
+                    extractfolderpath = temppath + "\\package";
+
+                    string originalpath = temppath + "\\package.zip";
+                    using (WebClient wclient = new WebClient())
+                    {
+                        if (File.Exists(originalpath))
+                        {
+                            File.Delete(originalpath);
+                        }
+                        try
+                        {
+                            wclient.DownloadFile(url_package_download, originalpath);
+                        }
+                        catch (Exception ex)
+                        {
+
+                        }
+
+                        if (Directory.Exists(extractfolderpath))
+                        {
+                            Directory.Delete(extractfolderpath, true);
+                        }
+
+                        // Extract zip file 
+                        ZipFile.ExtractToDirectory(originalpath, temppath);
+                        GetDownloadFiles = true;
+                    }
+                }
+                else
+                {
+                    Application.Exit();
+                }
+
+            }
+            catch (Exception ex)
+            {
+
+            }
+        }
+
+        public static string GetTemporaryDirectory()
+        {
+            string tempDirectory = Path.Combine(Path.GetTempPath(), _company +  "Updates");
+            Directory.CreateDirectory(tempDirectory);
+            return tempDirectory;
+        }
+
+        private static void DirectoryCopy(string sourceDirName, string destDirName, bool copySubDirs)
+        {
+            DirectoryInfo dir = new DirectoryInfo(sourceDirName);
+            DirectoryInfo[] dirs = dir.GetDirectories();
+            // If the source directory does not exist, throw an exception.
+            if (!dir.Exists)
+            {
+                throw new DirectoryNotFoundException(
+                    "Source directory does not exist or could not be found: "
+                    + sourceDirName);
+            }
+
+            // If the destination directory does not exist, create it.
+            if (!Directory.Exists(destDirName))
+            {
+                Directory.CreateDirectory(destDirName);
+            }
+
+
+            // Get the file contents of the directory to copy.
+            FileInfo[] files = dir.GetFiles();
+
+            foreach (FileInfo file in files)
+            {
+
+                // Create the path to the new copy of the file.
+                string temppath = Path.Combine(destDirName, file.Name);
+
+                // Copy the file.
+                file.CopyTo(temppath, true);
+            }
+
+            // If copySubDirs is true, copy the subdirectories.
+            if (copySubDirs)
+            {
+
+                foreach (DirectoryInfo subdir in dirs)
+                {
+                    // Create the subdirectory.
+                    string temppath = Path.Combine(destDirName, subdir.Name);
+
+                    // Copy the subdirectories.
+                    DirectoryCopy(subdir.FullName, temppath, copySubDirs);
+                }
+            }
+        }
+
+        private static void SetNewVersion()
+        {
+            try
+            {
+                RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software", true);
+                if (rk.OpenSubKey(_company, true) != null)
+                {
+                    rk = rk.OpenSubKey(_company, true);
+                    if (rk.OpenSubKey(_platform, true) != null)
+                    {
+                        rk = rk.OpenSubKey(_platform, true);
+                        if (rk.OpenSubKey(_product, true) != null)
+                        {
+                            rk = rk.OpenSubKey(_product, true);
+                            if (rk.GetValue("Version") != null)
+                            {
+                                rk.SetValue("Version", newversion.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+               
+            }
+        }
+
+        private static bool SetPermissions(string dirPath)
+        {
+            DirectoryInfo dInfo = new DirectoryInfo(dirPath);
+            WindowsIdentity self = System.Security.Principal.WindowsIdentity.GetCurrent();
+            DirectorySecurity dSecurity = dInfo.GetAccessControl();
+            dSecurity.AddAccessRule(new FileSystemAccessRule(self.Name, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
+            dInfo.SetAccessControl(dSecurity);
+            return true;
+        }     
+    }
+}
