@@ -43,9 +43,9 @@ namespace StopSocket
                 if (subKey.OpenSubKey("MQL5", true) != null)
                 {
                     subKey = subKey.OpenSubKey("MQL5", true);
-                    if (subKey.OpenSubKey("Newsfeed", true) != null)
+                    if (subKey.OpenSubKey("news-feed", true) != null)
                     {
-                        subKey = subKey.OpenSubKey("Newsfeed", true);
+                        subKey = subKey.OpenSubKey("news-feed", true);
                         if (subKey.GetValue("AppPath") != null)
                         {
                             webVal = subKey.GetValue("AppPath").ToString();
@@ -70,9 +70,9 @@ namespace StopSocket
                 if (subKey.OpenSubKey("MQL5", true) != null)
                 {
                     subKey = subKey.OpenSubKey("MQL5", true);
-                    if (subKey.OpenSubKey("Newsfeed", true) != null)
+                    if (subKey.OpenSubKey("news-feed", true) != null)
                     {
-                        subKey = subKey.OpenSubKey("Newsfeed", true);
+                        subKey = subKey.OpenSubKey("news-feed", true);
                         if (subKey.GetValue("AppPath") != null)
                         {
                             webVal = subKey.GetValue("AppPath").ToString();
