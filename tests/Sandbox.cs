@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -14,13 +15,14 @@ namespace Tests
         public const string Key = @"HKCU\Software\Cytevex\MQL5\news-feed";
         public static readonly string Stubs = Path.Combine(FindRoot(), "stubs");
         public readonly string Home = Path.Combine(Path.GetTempPath(), "sandbox-" + Guid.NewGuid().ToString("N"));
+        readonly List<Process> background = new List<Process>();
 
         public Sandbox()
         {
             Directory.CreateDirectory(Path.Combine(Home, "tmp"));
         }
 
-        public ProcessStartInfo Start(string file, params string[] args)
+        ProcessStartInfo Start(string file, params string[] args)
         {
             var info = new ProcessStartInfo(file, string.Join(" ", args.Select(a => "\"" + a + "\"")))
             {
@@ -44,6 +46,16 @@ namespace Tests
             }
         }
 
+        // Starts a process that runs until it ends itself or the sandbox is disposed.
+        public Process Background(string file, params string[] args)
+        {
+            var info = Start(file, args);
+            info.RedirectStandardOutput = false;
+            var process = Process.Start(info);
+            background.Add(process);
+            return process;
+        }
+
         public void Tool(string exe) => Run("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe));
 
         public void Reg(string key, string name, string value) => Run(Path.Combine(Stubs, "reg"), "add", key, name, value);
@@ -57,7 +69,15 @@ namespace Tests
             return path;
         }
 
-        public void Dispose() => Directory.Delete(Home, true);
+        public void Dispose()
+        {
+            foreach (var process in background)
+            {
+                if (!process.HasExited) process.Kill();
+                process.Dispose();
+            }
+            Directory.Delete(Home, true);
+        }
 
         static string FindRoot()
         {

@@ -20,14 +20,13 @@ namespace Tests
                 box.Reg(Sandbox.Key, "AppPath", app);
                 box.Reg(Run, Name, Path.Combine(app, Name + ".exe"));
                 box.Reg(Run, "Other", "other.exe");
-                using (var service = StartService(box))
-                {
-                    box.Tool("StopSocket.exe");
+                var service = StartService(box);
 
-                    Assert.True(service.WaitForExit(10000));
-                    Assert.Null(box.Query(Run, Name));
-                    Assert.Equal("other.exe", box.Query(Run, "Other"));
-                }
+                box.Tool("StopSocket.exe");
+
+                Assert.True(service.WaitForExit(10000));
+                Assert.Null(box.Query(Run, Name));
+                Assert.Equal("other.exe", box.Query(Run, "Other"));
             }
         }
 
@@ -38,14 +37,12 @@ namespace Tests
             {
                 box.Reg(Sandbox.Key, "AppPath", box.Dir("app"));
                 box.Reg(Run, Name, "service.exe");
-                using (var service = StartService(box))
-                {
-                    box.Tool("StopSocket.exe");
+                var service = StartService(box);
 
-                    Assert.False(service.WaitForExit(1000));
-                    Assert.Equal("service.exe", box.Query(Run, Name));
-                    service.Kill();
-                }
+                box.Tool("StopSocket.exe");
+
+                Assert.False(service.WaitForExit(1000));
+                Assert.Equal("service.exe", box.Query(Run, Name));
             }
         }
 
@@ -54,7 +51,7 @@ namespace Tests
         {
             string exe = Path.Combine(box.Dir("bin"), Name);
             File.Copy("/bin/sleep", exe);
-            return Process.Start(box.Start(exe, "300"));
+            return box.Background(exe, "300");
         }
     }
 }

@@ -7,6 +7,7 @@ using Microsoft.Win32;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using SetupUpdates.Properties;
@@ -19,8 +20,9 @@ namespace SetupUpdates
         public static string _platform = "MQL5";
         public static string _product = "news-feed";
         public static string _company = "Cytevex";
-        public static string url_check_version = "https://downloads.example/products/mt5/news-feed/version.txt";
-        public static string url_package_download = "https://downloads.example/products/mt5/news-feed/package.zip";
+        public static string url_check_version = ConfigurationManager.AppSettings["url_check_version"] ?? "https://downloads.example/products/mt5/news-feed/version.txt";
+        public static string url_package_download = ConfigurationManager.AppSettings["url_package_download"] ?? "https://downloads.example/products/mt5/news-feed/package.zip";
+        public static string url_check_connection = ConfigurationManager.AppSettings["url_check_connection"] ?? "http://www.google.com";
         public static string temppath = "";
         public static string extractfolderpath = "";
         public static List<string> applicationpath = new List<string>();
@@ -168,7 +170,7 @@ namespace SetupUpdates
             {
                 using (var client = new WebClient())
                 {
-                    using (var stream = client.OpenRead("http://www.google.com"))
+                    using (var stream = client.OpenRead(url_check_connection))
                     {
                         return true;
                     }
@@ -396,7 +398,16 @@ namespace SetupUpdates
         {
             DirectoryInfo dInfo = new DirectoryInfo(dirPath);
             WindowsIdentity self = System.Security.Principal.WindowsIdentity.GetCurrent();
-            DirectorySecurity dSecurity = dInfo.GetAccessControl();
+            DirectorySecurity dSecurity;
+            try
+            {
+                dSecurity = dInfo.GetAccessControl();
+            }
+            catch (PlatformNotSupportedException)
+            {
+                // No Windows ACLs here (Mono): the folder keeps its own permissions.
+                return true;
+            }
             dSecurity.AddAccessRule(new FileSystemAccessRule(self.Name, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
             dInfo.SetAccessControl(dSecurity);
             return true;
