@@ -15,7 +15,7 @@ namespace Tests
         {
             using (var box = new Sandbox())
             {
-                Serve(box, "1.1@2026-12-01");
+                Serve(box);
                 string app = box.Dir("app"), mql = box.Dir("terminal");
                 Seed(box, "1.0", app, mql);
 
@@ -38,7 +38,7 @@ namespace Tests
         {
             using (var box = new Sandbox())
             {
-                Serve(box, "1.1@2026-12-01");
+                Serve(box);
                 string app = box.Dir("app"), mql = box.Dir("terminal");
                 Seed(box, "1.1", app, mql);
 
@@ -61,15 +61,15 @@ namespace Tests
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SetupUpdates.exe.config"), true);
         }
 
-        // Starts stubs/update-server on a folder with version.txt and a package.zip holding a
+        // Starts stubs/update-server on a folder with version.txt offering 1.1 and a package.zip holding a
         // file and a subfolder, and waits until it answers.
-        static void Serve(Sandbox box, string version)
+        static void Serve(Sandbox box)
         {
             string package = box.Dir("build", "package", "Include");
             File.WriteAllText(Path.Combine(package, "feed.mqh"), "deep");
             File.WriteAllText(Path.Combine(package, "..", "news.ex5"), "new");
             string site = box.Dir("site");
-            File.WriteAllText(Path.Combine(site, "version.txt"), version);
+            File.WriteAllText(Path.Combine(site, "version.txt"), "1.1@2026-12-01");
             ZipFile.CreateFromDirectory(Path.Combine(box.Home, "build", "package"), Path.Combine(site, "package.zip"),
                 CompressionLevel.Optimal, true);
 
