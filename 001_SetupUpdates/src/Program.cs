@@ -204,22 +204,9 @@ namespace SetupUpdates
                             }                        
                         }
 
-                        if (Directory.Exists(extractfolderpath))
-                        {
-                            Directory.Delete(extractfolderpath, true);
-                        }
-
-                        /////Delete temp file
-                        if (File.Exists(temppath + "\\package.zip"))
-                        {
-                            File.Delete(temppath + "\\package.zip");
-                        }
-
                         //Update new version
                         SetNewVersion();
 
-                        notifyIcon1.Visible = false;
-                        notifyIcon1.Icon = null;
                         Application.Exit();
                     }
                 }
@@ -227,6 +214,23 @@ namespace SetupUpdates
             catch (Exception ex)
             {
 
+            }
+            finally
+            {
+                // Also when a step above failed: the Version stays old, so the next run tries again.
+                if (Directory.Exists(extractfolderpath))
+                {
+                    Directory.Delete(extractfolderpath, true);
+                }
+
+                /////Delete temp file
+                if (temppath != "" && File.Exists(temppath + "\\package.zip"))
+                {
+                    File.Delete(temppath + "\\package.zip");
+                }
+
+                notifyIcon1.Visible = false;
+                notifyIcon1.Icon = null;
             }
         }
 
