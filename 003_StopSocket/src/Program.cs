@@ -96,8 +96,9 @@ namespace StopSocket
             if (serverpath != "")
             {
                 // Collapses doubled backslashes, e.g. when the stored AppPath already ends in a
-                // backslash and the appended "\\" makes "C:\App\\NewsfeedServiceMT5.exe".
-                serverpath = serverpath.Replace("\\\\", "\\");
+                // backslash and the appended "\\" makes "C:\App\\NewsfeedServiceMT5.exe"; the first
+                // character is kept, so a network path's leading "\\" stays.
+                serverpath = serverpath[0] + serverpath.Substring(1).Replace("\\\\", "\\");
                 if (System.IO.File.Exists(serverpath))
                 {
                     // The Run key is opened writable for the delete; OpenSubKey returns null if
