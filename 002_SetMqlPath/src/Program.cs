@@ -38,9 +38,9 @@ namespace SetMqlPath
                 {
                     for (int i = 0; i < arrayPath.Length; i++)
                     {
-                        // Replace strips every occurrence of the platform name, not just the last
-                        // segment; the stored value keeps a trailing backslash.
-                        rk.SetValue("MqlPath" + i, arrayPath[i].Replace(_platform, ""));
+                        // Strips only the last segment, the platform folder's own name; the stored
+                        // value keeps a trailing backslash.
+                        rk.SetValue("MqlPath" + i, arrayPath[i].Substring(0, arrayPath[i].Length - _platform.Length));
                     }
                     rk.SetValue("MqlCount", arrayPath.Length.ToString());
                 }
