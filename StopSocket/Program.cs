@@ -18,7 +18,7 @@ namespace StopSocket
             // always exits quietly.
             try
             {
-                CreateTaskRunDaily();
+                StopServer();
 
                 Application.Exit();
             }
@@ -31,10 +31,7 @@ namespace StopSocket
 
         private static void GetAppPath()
         {
-            string webVal = "";
-            RegistryKey regKey = Registry.CurrentUser;
-
-            RegistryKey subKey = regKey.OpenSubKey("Software", true);
+            RegistryKey subKey = Registry.CurrentUser.OpenSubKey("Software", true);
             // Each OpenSubKey is tested before the next level, so a missing key leaves the path at
             // its empty default and nothing is removed.
             if (subKey.OpenSubKey("Cytevex", true) != null)
@@ -48,8 +45,7 @@ namespace StopSocket
                         subKey = subKey.OpenSubKey("news-feed", true);
                         if (subKey.GetValue("AppPath") != null)
                         {
-                            webVal = subKey.GetValue("AppPath").ToString();
-                            apppath = webVal + "\\SetupUpdates.exe";
+                            apppath = subKey.GetValue("AppPath").ToString() + "\\SetupUpdates.exe";
                         }
                     }
                 }
@@ -60,10 +56,7 @@ namespace StopSocket
 
         private static void GetServerPath()
         {
-            string webVal = "";
-            RegistryKey regKey = Registry.CurrentUser;
-
-            RegistryKey subKey = regKey.OpenSubKey("Software", true);
+            RegistryKey subKey = Registry.CurrentUser.OpenSubKey("Software", true);
             if (subKey.OpenSubKey("Cytevex", true) != null)
             {
                 subKey = subKey.OpenSubKey("Cytevex", true);
@@ -75,8 +68,7 @@ namespace StopSocket
                         subKey = subKey.OpenSubKey("news-feed", true);
                         if (subKey.GetValue("AppPath") != null)
                         {
-                            webVal = subKey.GetValue("AppPath").ToString();
-                            serverpath = webVal + "\\NewsfeedServiceMT5.exe";
+                            serverpath = subKey.GetValue("AppPath").ToString() + "\\NewsfeedServiceMT5.exe";
                         }
                     }
                 }
@@ -84,10 +76,10 @@ namespace StopSocket
 
         }
 
-        private static void CreateTaskRunDaily()
+        private static void StopServer()
         {
             GetServerPath();
-            const string _taskName = "NewsfeedServiceMT5";
+            const string _serverName = "NewsfeedServiceMT5";
 
 
 
@@ -108,11 +100,11 @@ namespace StopSocket
 
                     // Passing false means a missing Run entry is not an error, so repeated runs do
                     // not throw.
-                    rk.DeleteValue(_taskName, false);
+                    rk.DeleteValue(_serverName, false);
 
                     // Matches by process name without the ".exe" extension, so every running copy
                     // with that name is ended, not only the one in serverpath.
-                    foreach (Process pr in Process.GetProcessesByName(_taskName))
+                    foreach (Process pr in Process.GetProcessesByName(_serverName))
                     {
                         pr.Kill();
                     }
