@@ -28,8 +28,8 @@ namespace SetupUpdates
         public static List<string> applicationpath = new List<string>();
         public static float oldversion = 0;
         public static float newversion = 0;
-        public static bool GetAppPath = false;
-        public static bool GetDownloadFiles = false;
+        public static bool AppPathFound = false;
+        public static bool FilesDownloaded = false;
         private static NotifyIcon notifyIcon1 = new NotifyIcon();
         #endregion
 
@@ -124,8 +124,7 @@ namespace SetupUpdates
                             rk = rk.OpenSubKey(_product, true);
                             if (rk.GetValue("Version") != null)
                             {
-                                var enUsCulture = System.Globalization.CultureInfo.InvariantCulture;
-                                oldversion = float.Parse(rk.GetValue("Version").ToString(), enUsCulture.NumberFormat);
+                                oldversion = float.Parse(rk.GetValue("Version").ToString(), System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
                             }
                         }
                     }
@@ -143,14 +142,12 @@ namespace SetupUpdates
             {
                 using (WebClient wc = new WebClient())
                 {
-                    bool connection = CheckForInternetConnection();
-                    if (connection)
+                    if (CheckForInternetConnection())
                     {
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                         string version = wc.DownloadString(url_check_version).Split('@')[0];
 
-                        var enUsCulture = System.Globalization.CultureInfo.InvariantCulture;
-                        newversion = float.Parse(version, enUsCulture.NumberFormat);
+                        newversion = float.Parse(version, System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
                     }
                     else
                     {
@@ -188,17 +185,16 @@ namespace SetupUpdates
             {
                 //Get App Path
                 GetAppInstalledPath();
-                if (GetAppPath == true)
+                if (AppPathFound == true)
                 {
                     DownloadLatest();
 
-                    if (GetDownloadFiles == true && applicationpath.Count > 0)
+                    if (FilesDownloaded == true && applicationpath.Count > 0)
                     {
                         for (int i = 0; i < applicationpath.Count; i++)
                         {
                             string path = applicationpath[i];
-                            bool permissions = SetPermissions(path);
-                            if (permissions == true)
+                            if (SetPermissions(path))
                             {
                                 DirectoryCopy(extractfolderpath, path + "\\", true);
                             }                        
@@ -259,7 +255,7 @@ namespace SetupUpdates
                                     {
                                         applicationpath.Add(rk.GetValue("MqlPath" + i.ToString()).ToString());
                                     }
-                                    GetAppPath = true;
+                                    AppPathFound = true;
                                 }
                             }
                         }
@@ -272,8 +268,7 @@ namespace SetupUpdates
         {
             try
             {
-                bool connection = CheckForInternetConnection();
-                if (connection)
+                if (CheckForInternetConnection())
                 {
                     temppath = GetTemporaryDirectory();
                     extractfolderpath = temppath + "\\package";
@@ -301,7 +296,7 @@ namespace SetupUpdates
 
                         // Extract zip file 
                         ZipFile.ExtractToDirectory(originalpath, temppath);
-                        GetDownloadFiles = true;
+                        FilesDownloaded = true;
                     }
                 }
                 else
