@@ -31,8 +31,8 @@ namespace SetMqlPath
                 rk = rk.OpenSubKey(_platform, true);
                 rk.CreateSubKey(_product);
                 rk = rk.OpenSubKey(_product, true);
-                string appPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\MetaQuotes\\Terminal";
-                var arrayPath = System.IO.Directory.GetDirectories(appPath, _platform, SearchOption.AllDirectories);
+                string terminalPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\MetaQuotes\\Terminal";
+                var arrayPath = System.IO.Directory.GetDirectories(terminalPath, _platform, SearchOption.AllDirectories);
 
                 if (arrayPath.Length > 0)
                 {
